@@ -96,7 +96,7 @@ static class Traffic
     public static void Exchange(TcpListener server, byte[] request, byte[] reply)
     {
         using var client = new TcpClient();
-        client.Connect(IPAddress.Loopback, int.Parse(server.Port()));
+        client.Connect((IPEndPoint)server.LocalEndpoint);
         client.GetStream().Write(request);
         using (TcpClient accepted = server.AcceptTcpClient())
         {
