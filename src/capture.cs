@@ -192,8 +192,9 @@ static class Capture
     {
         int filtered = targetPort;
         // Sequence number the server has to acknowledge for the pending
-        // client send, or -1 when nothing is pending.
+        // client send, or -1 when nothing is pending, and the client port of its connection.
         long expectNext = -1;
+        int pendingPort = 0;
         long sentAt = 0;
         long measured = Int64.MaxValue; // what the next report will carry
         long reported = 0;              // last time one went out; rate-limits the stream
@@ -238,8 +239,11 @@ static class Capture
             if (!TakeLock(adapter, device, ms)) continue;
 
             // RTT: a client segment carrying data against the first server
-            // segment whose ack covers it; the smallest per second is reported.
+            // segment on its connection whose ack covers it; the smallest per second is reported.
             long rtt;
+            // A SYN or RST starts or ends a connection, so a send still pending from before it
+            // will never be acknowledged and is dropped.
+            if ((segment.Flags & (TCP_SYN | TCP_RST)) != 0) expectNext = -1;
             // Only one client send is tracked at a time, so later sends are ignored until the
             // server acknowledges this one. That way each sample runs from a single send to its
             // covering ack.
@@ -248,9 +252,10 @@ static class Capture
                 // This is the sequence number just past the sent bytes. A send at seq 100 carrying
                 // 40 bytes waits for an ack of at least 140.
                 expectNext = segment.Seq + segment.PayloadLen;
+                pendingPort = segment.SrcPort;
                 sentAt = ms;
             }
-            else if (fromServer && expectNext >= 0 && SeqAtLeast(segment.Ack, expectNext))
+            else if (fromServer && expectNext >= 0 && segment.DstPort == pendingPort && SeqAtLeast(segment.Ack, expectNext))
             {
                 rtt = ms - sentAt;
                 expectNext = -1;

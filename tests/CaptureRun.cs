@@ -105,4 +105,17 @@ static class Traffic
         }
         client.GetStream().ReadExactly(new byte[reply.Length]);
     }
+
+    /// <summary>The client sends the request and resets the connection before the server's
+    /// delayed ack goes out, so the send is never acknowledged.</summary>
+    public static void SendAndReset(TcpListener server, byte[] request)
+    {
+        using var client = new TcpClient();
+        client.Connect((IPEndPoint)server.LocalEndpoint);
+        using TcpClient accepted = server.AcceptTcpClient();
+        accepted.Client.SetRawSocketOption(6, 12, new byte[4]); // IPPROTO_TCP, TCP_QUICKACK off
+        client.GetStream().Write(request);
+        client.LingerState = new LingerOption(true, 0);
+        client.Close();
+    }
 }

@@ -53,13 +53,16 @@ public class CaptureTests
         using var server = Traffic.Listen();
         using var run = new CaptureRun("--port", server.Port(), "--seconds", "3");
         Assert.NotNull(run.WaitFor(line => line.GetProperty("status").GetString() == "listening"));
+        // A send that a reset leaves unacknowledged must not hold up or skew the next connection's rtt.
+        Traffic.SendAndReset(server, Request);
+        Thread.Sleep(500);
         Traffic.Exchange(server, Request, Reply);
         Assert.Equal(0, run.Exit());
 
         List<JsonElement> lines = Parse(run.Lines);
         Assert.Equal("{\"status\":\"locked\",\"device\":\"\\\\Device\\\\NPF_Loopback\"}", run.Lines[1]);
-        Assert.Contains(lines, line => line.TryGetProperty("rtt", out var rtt) && rtt.GetInt64() >= 0);
-        Assert.Equal(Request, Data(lines, "c2s"));
+        Assert.Contains(lines, line => line.TryGetProperty("rtt", out var rtt) && rtt.GetInt64() >= 0 && rtt.GetInt64() < 250);
+        Assert.Equal(Request.Concat(Request), Data(lines, "c2s"));
         Assert.Equal(Reply, Data(lines, "s2c"));
         Assert.Contains(lines, line => line.TryGetProperty("syn", out _));
         Assert.Contains(lines, line => line.TryGetProperty("fin", out _));
