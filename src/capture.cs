@@ -203,11 +203,11 @@ static class Capture
         {
             // The volatile field is read once per pass so the comparison and the new filter use
             // the same value.
-            int done = targetPort;
+            int wanted = targetPort;
             // A port change through stdin reaches this thread only here, between reads. The filter
             // is recompiled and the pending send is dropped so it can't be matched against another
             // connection's ack.
-            if (done != filtered) { ApplyFilter(handle, done); filtered = done; expectNext = -1; }
+            if (wanted != filtered) { ApplyFilter(handle, wanted); filtered = wanted; expectNext = -1; }
 
             IntPtr header, data;
             int n = pcap_next_ex(handle, out header, out data);
