@@ -121,9 +121,8 @@ static class Capture
             // positions in the opened list, not the findalldevs order.
             int adapter = opened.Count;
             opened.Add(device);
-            string name = device;
             Thread thread = new Thread(delegate() {
-                try { ReadLoop(handle, link, adapter, name); }
+                try { ReadLoop(handle, link, adapter, device); }
                 catch (Exception e) { Emit("{\"error\":" + Json(e.Message) + "}"); }
             });
             thread.IsBackground = true;
@@ -240,7 +239,6 @@ static class Capture
 
             // RTT: a client segment carrying data against the first server
             // segment on its connection whose ack covers it; the smallest per second is reported.
-            long rtt;
             // A SYN or RST starts or ends a connection, so a send still pending from before it
             // will never be acknowledged and is dropped.
             if ((segment.Flags & (TCP_SYN | TCP_RST)) != 0) expectNext = -1;
@@ -257,7 +255,7 @@ static class Capture
             }
             else if (fromServer && expectNext >= 0 && segment.DstPort == pendingPort && SeqAtLeast(segment.Ack, expectNext))
             {
-                rtt = ms - sentAt;
+                long rtt = ms - sentAt;
                 expectNext = -1;
                 // A negative gap, which can happen when capture timestamps step backwards, is
                 // thrown away. Otherwise the smallest sample since the last report wins.
@@ -381,7 +379,7 @@ static class Capture
         // when sequence numbers wrap. For example, value 5 and floor 0xFFFFFFF0 differ by 0x15,
         // which is positive, so 5 counts as ahead; swapping them gives 0xFFFFFFEB, which is
         // negative.
-        return (int)(uint)((value - floor) & 0xFFFFFFFFL) >= 0;
+        return (int)((value - floor) & 0xFFFFFFFFL) >= 0;
     }
 
     static void Emit(string line)
