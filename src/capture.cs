@@ -478,15 +478,15 @@ static class Capture
         check("destination port", segment.DstPort == 223 * 256 + 178);
         check("sequence number", segment.Seq == 100);
 
-        byte[] syn = BuildFrame(0, 60, 0x02 | 0x10);
+        byte[] syn = BuildFrame(0, 60, TCP_SYN | 0x10);
         TryParse(syn, syn.Length, DLT_EN10MB, out segment);
         check("SYN seen", (segment.Flags & TCP_SYN) != 0 && segment.PayloadLen == 0);
 
         // a zero IP length falls back to the captured bytes
-        byte[] fat = BuildFrame(40, 0, 0x18);
+        byte[] offloaded = BuildFrame(40, 0, 0x18);
         // Zeroes the IP total-length field, which sits at frame bytes 16 and 17.
-        fat[16] = 0; fat[17] = 0;
-        TryParse(fat, fat.Length, DLT_EN10MB, out segment);
+        offloaded[16] = 0; offloaded[17] = 0;
+        TryParse(offloaded, offloaded.Length, DLT_EN10MB, out segment);
         check("offloaded frame falls back to the captured length", segment.PayloadLen == 40);
 
         // loopback framing
